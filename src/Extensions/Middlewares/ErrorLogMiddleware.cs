@@ -6,10 +6,8 @@
  * setting, which links the error the client sees to the log entry.
  */
 using ZALTEREL.Internal.Common.Exceptions;
-using ZALTEREL.Internal.Common.Helpers.ClientHelpers;
 using ZALTEREL.Internal.Common.Helpers.WebApplicationHelpers;
 using ZALTEREL.Internal.Common.Models.DTOs;
-using ZALTEREL.Internal.Common.ViewModels.SystemVM;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;

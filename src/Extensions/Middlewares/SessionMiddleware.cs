@@ -3,7 +3,6 @@
  * reads the user token and then the system token before passing the request on.
  */
 using ZALTEREL.Internal.Common.Helpers.SessionHelpers;
-using ZALTEREL.Internal.Common.ViewModels.PersonalVM;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;

@@ -40,7 +40,7 @@ namespace ZALTEREL.Internal.Common.Helpers.MicroserviceHelpers
             return await ProxyAdvancedExtensionHelper.AddHeaders(httpRequestMessage, headers);
         }
 
-        public static async Task<T> SendAsync<T>(HttpRequestMessage httpRequestMessage, SystemValueDto systemValueDto, string encryptKey, string encryptIV, int systemTokenLifeTime, CookieContainer cookieContainer = null)
+        public static async Task<T> SendAsync<T>(this HttpRequestMessage httpRequestMessage, SystemValueDto systemValueDto, string encryptKey, string encryptIV, int systemTokenLifeTime, CookieContainer cookieContainer = null)
         {
             // An HttpRequestMessage can be sent only once, so build a new one for each call.
             httpRequestMessage = await MicroserviceHelper.AddSystemToken(httpRequestMessage, systemValueDto, encryptKey, encryptIV, systemTokenLifeTime);
@@ -66,12 +66,12 @@ namespace ZALTEREL.Internal.Common.Helpers.MicroserviceHelpers
                     // an AppException with the status code and null MessageCode and Data. A
                     // non-JSON body makes Newtonsoft throw instead.
                     var dataResponse = JsonConvert.DeserializeObject<DataResponseDto<T>>(responseJson);
-                    throw new AppException(response.StatusCode, messageCode: dataResponse?.MessageCode, data: dataResponse?.Data);
+                    throw new AppException(response.StatusCode, messageCode: dataResponse?.MessageCode, data: dataResponse == null ? null : dataResponse.Data);
                 }
             }
         }
 
-        public static async Task SendAsync(HttpRequestMessage httpRequestMessage, SystemValueDto systemValueDto, string encryptKey, string encryptIV, int systemTokenLifeTime, CookieContainer cookieContainer = null)
+        public static async Task SendAsync(this HttpRequestMessage httpRequestMessage, SystemValueDto systemValueDto, string encryptKey, string encryptIV, int systemTokenLifeTime, CookieContainer cookieContainer = null)
         {
             httpRequestMessage = await MicroserviceHelper.AddSystemToken(httpRequestMessage, systemValueDto, encryptKey, encryptIV, systemTokenLifeTime);
             cookieContainer ??= new CookieContainer();

@@ -105,7 +105,7 @@ namespace ZALTEREL.Internal.Common.Helpers.ProxyAdvancedExtensionHelpers
             return await Task.FromResult(url);
         }
 
-        public static async Task<HttpRequestMessage> AddBearer(HttpRequestMessage httpRequestMessage, string token)
+        public static async Task<HttpRequestMessage> AddBearer(this HttpRequestMessage httpRequestMessage, string token)
         {
             // A null or whitespace-only token leaves the message without an Authorization header,
             // because the string overload trims.
@@ -130,7 +130,7 @@ namespace ZALTEREL.Internal.Common.Helpers.ProxyAdvancedExtensionHelpers
             return await Task.FromResult(httpRequestMessage);
         }
 
-        public static async Task<HttpRequestMessage> CreateHttpRequestMessage(HttpMethod method, string url, object data, string contentType, HeaderDictionary headers)
+        public static async Task<HttpRequestMessage> CreateHttpRequestMessage(this HttpMethod method, string url, object data, string contentType, HeaderDictionary headers = null)
         {
             var requestMessage = new HttpRequestMessage();
             requestMessage = await ProxyAdvancedExtensionHelper.AddHeaders(requestMessage, headers);

@@ -55,7 +55,7 @@ public class MicroserviceService : IMicroserviceService
                                                        _configuration["SystemEncryptKey"]!, 
                                                        _configuration["SystemEncryptIV"]!, 
                                                        int.Parse(_configuration["SystemTokenLifeTime"]!), 
-                                                       cookie: default!);
+                                                       cookieContainer: default!);
     }
     
     public async Task SendAsync(string endpointKey, 
@@ -87,6 +87,6 @@ public class MicroserviceService : IMicroserviceService
                                         _configuration["SystemEncryptKey"]!, 
                                         _configuration["SystemEncryptIV"]!, 
                                         int.Parse(_configuration["SystemTokenLifeTime"]!), 
-                                        cookie: default!);
+                                        cookieContainer: default!);
     }
 }
