@@ -83,6 +83,7 @@ namespace ZALTEREL.Internal.Common.Helpers.MappingHelpers
                         continue;
                     }
                     destinationInfo.SetValue(destination, value);
+                    continue;
                 }
 
                 // When both sides are custom objects, a new instance of the destination property

@@ -61,6 +61,7 @@ namespace ZALTEREL.Internal.Common.Helpers.TokenHelpers
                 ValidIssuer = issuer,
                 ClockSkew = TimeSpan.Zero
             });
+            if (!tokenValidationResult.IsValid) throw tokenValidationResult.Exception;
             var jwtToken = (JwtSecurityToken)tokenValidationResult.SecurityToken;
             // Each field takes the first claim whose type equals the BaseConst.TokenClaim name, or
             // null if there is none. The role claim holds space-separated roles, so "admin editor"
