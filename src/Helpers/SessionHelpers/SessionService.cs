@@ -21,7 +21,7 @@ public class SessionService : ISessionService
     {
         _httpContextAccessor = httpContextAccessor;
         _configuration = configuration;
-        if (!_isReadToken && !_isReadSystemToken) _httpContextAccessor?.HttpContext?.Session.Clear();
+        _httpContextAccessor?.HttpContext?.Session.Clear();
     }
     #region SystemSession
     private bool _isReadSystemToken
@@ -137,8 +137,7 @@ public class SessionService : ISessionService
     #region SessionMethod
     public async Task ReadToken(bool validateLifeTime = true)
     {
-        if (_isReadToken) return;
-        _isReadToken = true;
+        if (_isReadToken && !validateLifeTime) return;
         string? token = await Token();
         if (ValidateHelper.IsNullOrEmpty(token)) return;
         TokenValueDto tokenValue;
@@ -154,11 +153,11 @@ public class SessionService : ISessionService
         _tokenType = tokenValue.TokenType;
         _username = tokenValue.Username;
         _roles = tokenValue.Roles;
+        _isReadToken = true;
     }
     public async Task ReadSystemToken(bool verify = true)
     {
-        if (_isReadSystemToken) return;
-        _isReadSystemToken = true;
+        if (_isReadSystemToken && !verify) return;
         var systemToken = _httpContextAccessor.HttpContext.Request.Headers[BaseConst.HeaderName.SystemToken.ToString()];
         if (systemToken.IsNullOrEmpty())
         {
@@ -183,6 +182,7 @@ public class SessionService : ISessionService
         if (verify && (_httpContextAccessor.HttpContext.Request.GetEncodedPathAndQuery() != systemValue.PathAndQuery ||
             _httpContextAccessor.HttpContext.Request.Method != systemValue.Method || systemValue.ExpireDate == null || systemValue.ExpireDate < DateTime.Now))
                 throw new AppException(HttpStatusCode.Forbidden, "COMMON_FORBIDDEN");
+        _isReadSystemToken = true;
     }
     public async Task Clear()
     {
