@@ -6,11 +6,20 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Security.Claims;
 using Example.Data;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.Session;
+using Microsoft.Extensions.Caching.Distributed;
+using Microsoft.Extensions.Caching.Memory;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using Newtonsoft.Json.Linq;
 using NPOI.XSSF.UserModel;
 using ZALTEREL.Internal.Common.Consts;
+using ZALTEREL.Internal.Common.Exceptions;
+using ZALTEREL.Internal.Common.Helpers.SessionHelpers;
 using ZALTEREL.Internal.Common.Helpers.TokenHelpers;
 using ZALTEREL.Internal.Common.Models;
 using ZALTEREL.Internal.Common.Models.DTOs;
@@ -47,6 +56,10 @@ public class PipelineTests
         Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
         Assert.Equal("COMMON_SUCCESS", body!["messageCode"]);
         Assert.Equal(name, body["data"]!["name"]);
+
+        var (created, made) = await _factory.Send(HttpMethod.Get, "/test/created");
+        Assert.Equal(HttpStatusCode.OK, created.StatusCode);
+        Assert.Equal(("COMMON_SUCCESS", "made"), ((string)made!["messageCode"]!, (string)made["data"]!["name"]!));
 
         var (_, noContent) = await _factory.Send(HttpMethod.Get, "/api/products/unknown");
         Assert.Equal((200, "COMMON_NO_CONTENT"), ((int)noContent!["code"]!, (string)noContent["messageCode"]!));
@@ -129,6 +142,34 @@ public class PipelineTests
             Assert.Equal(HttpStatusCode.Unauthorized, unauthorized.StatusCode);
             Assert.Equal("COMMON_UNAUTHORIZED", error!["messageCode"]);
         }
+    }
+
+    [Fact]
+    public async Task AnUncheckedReadNeitherSkipsALaterCheckNorOutlivesItsRequest()
+    {
+        var session = new DistributedSession(new MemoryDistributedCache(Options.Create(new MemoryDistributedCacheOptions())),
+            "session", TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1), () => true, NullLoggerFactory.Instance, true);
+        HttpContext Request(params (string Name, string Value)[] headers)
+        {
+            var context = new DefaultHttpContext();
+            context.Features.Set<ISessionFeature>(new SessionFeature { Session = session });
+            context.Request.Method = "GET";
+            context.Request.Path = "/test/session";
+            foreach (var header in headers) context.Request.Headers[header.Name] = header.Value;
+            return context;
+        }
+        var otherPath = await TokenHelper.CreateSystemToken(_factory.Configuration["SystemEncryptKey"]!, _factory.Configuration["SystemEncryptIV"]!,
+            new SystemValueDto { UserId = "user-7", ExpireDate = DateTime.Now.AddMinutes(5), Method = "GET", PathAndQuery = "/api/products" });
+
+        var first = new SessionService(new HttpContextAccessor { HttpContext = Request(("Authorization", "Bearer " + await Jwt(DateTime.Now.AddSeconds(-1))), ("SystemToken", otherPath)) }, _factory.Configuration);
+        Assert.Equal("alice", await first.Username());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Assert.ThrowsAsync<AppException>(() => first.ReadToken(true))).StatusCode);
+        Assert.Equal("user-7", await first.UserId());
+        Assert.Equal(HttpStatusCode.Forbidden, (await Assert.ThrowsAsync<AppException>(() => first.ReadSystemToken(true))).StatusCode);
+
+        var next = new SessionService(new HttpContextAccessor { HttpContext = Request() }, _factory.Configuration);
+        Assert.Null(await next.Username());
+        Assert.Null(await next.UserId());
     }
 
     [Fact]

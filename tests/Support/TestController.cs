@@ -1,7 +1,7 @@
 /*
- * Test-only endpoints added to the example: what the session read from the tokens, a Transaction
- * endpoint that commits a product and then throws, and calls to other services through
- * IMicroserviceService.
+ * Test-only endpoints added to the example: what the session read from the tokens, a 201 with a
+ * body, a Transaction endpoint that commits a product and then throws, and calls to other services
+ * through IMicroserviceService.
  */
 using Example.Dtos;
 using Example.Entities;
@@ -24,6 +24,9 @@ public class TestController : ControllerBase
         UserId = await session.UserId(), Username = await session.Username(), Roles = await session.Roles(),
         TokenType = await session.TokenType(), Method = await session.Method(), PathAndQuery = await session.PathAndQuery()
     };
+
+    [HttpGet("created")]
+    public IActionResult Made() => StatusCode(201, new { Name = "made" });
 
     [HttpPost("fail")]
     [Transaction]

@@ -1,10 +1,11 @@
 /*
  * Wraps every response in one envelope. The rest of the pipeline writes into a memory buffer, and
  * the buffered body is then replaced by a camel-cased JSON ResponseDto or DataResponseDto and
- * copied to the real response stream. A 200 body becomes Data, parsed when it is valid JSON and
- * otherwise kept as text. A 204 becomes a 200 with null data, and any other status keeps its code
- * with COMMON_NOT_FOUND. Exceptions become an envelope written straight to the original stream,
- * and endpoints marked with IgnoreResponseDataFormatAttribute skip all of this.
+ * copied to the real response stream. The body of a 200 or any other success status but 204
+ * becomes Data of a 200, parsed when it is valid JSON and otherwise kept as text. A 204 becomes a
+ * 200 with null data, and any other status keeps its code with COMMON_NOT_FOUND. Exceptions become
+ * an envelope written straight to the original stream, and endpoints marked with
+ * IgnoreResponseDataFormatAttribute skip all of this.
  */
 using ZALTEREL.Internal.Common.Attributes;
 using ZALTEREL.Internal.Common.Exceptions;
@@ -55,7 +56,7 @@ public class ResponseDataFormatMiddleware
             await _next(context);
 
             object response;
-            if (context.Response.StatusCode == (int)HttpStatusCode.OK)
+            if (context.Response.StatusCode is >= 200 and < 300 and not (int)HttpStatusCode.NoContent)
             {
                 context.Response.StatusCode = (int)HttpStatusCode.OK;
 
@@ -104,6 +105,7 @@ public class ResponseDataFormatMiddleware
             // INFO: copy the contents of the new memory stream (which contains the response) to the original stream, which is then returned to the client.
             context.Response.Body.Seek(0, SeekOrigin.Begin);
             await newBody.CopyToAsync(originalBody);
+            context.Response.Body = originalBody;
         }
         catch (Exception ex)
         {
@@ -172,6 +174,7 @@ public class ResponseDataFormatMiddleware
             // Truncate the body stream before writing the result into it, because
             // some data could be left in the response body stream
             response.Body.SetLength(0);
+            response.ContentType = "application/json";
             using (var writer = new StreamWriter(response.Body, leaveOpen: true))
             {
                 await writer.WriteAsync(modifiedResponse);
