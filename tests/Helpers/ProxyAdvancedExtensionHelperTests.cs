@@ -88,6 +88,12 @@ public class ProxyAdvancedExtensionHelperTests
         Assert.Equal("/items" + query, post.RequestUri!.PathAndQuery);
         Assert.Equal("/items", patch.RequestUri!.PathAndQuery);
         Assert.Null(patch.Content);
+
+        foreach (var contentType in new[] { "multipart/form-data", "text/plain" })
+        {
+            var empty = await HttpMethod.Post.CreateHttpRequestMessage("http://127.0.0.1/items", null!, contentType);
+            Assert.Equal(("/items", null), (empty.RequestUri!.PathAndQuery, empty.Content));
+        }
     }
 
     [Fact]

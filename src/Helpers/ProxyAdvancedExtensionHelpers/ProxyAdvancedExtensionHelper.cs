@@ -135,13 +135,14 @@ namespace ZALTEREL.Internal.Common.Helpers.ProxyAdvancedExtensionHelpers
             var requestMessage = new HttpRequestMessage();
             requestMessage = await ProxyAdvancedExtensionHelper.AddHeaders(requestMessage, headers);
 
-            // POST always reaches the body step, and PUT only when data is given. Other methods
-            // such as PATCH get neither a body nor a query from data.
+            // POST always reaches the body step, and PUT only when data is given; without data
+            // only a JSON POST gets a body. Other methods such as PATCH get neither a body nor a
+            // query from data.
             if (method == HttpMethod.Post || (method == HttpMethod.Put && data != null))
             {
                 // The content type is compared as an exact string, so "application/json;
                 // charset=utf-8" falls through to the query-string branch.
-                if (contentType == "multipart/form-data")
+                if (contentType == "multipart/form-data" && data != null)
                 {
                     var multipartContent = new MultipartFormDataContent();
                     var propertyInfos = data.GetType().GetProperties();
@@ -217,7 +218,7 @@ namespace ZALTEREL.Internal.Common.Helpers.ProxyAdvancedExtensionHelpers
                     // without a charset parameter.
                     requestMessage.Content.Headers.ContentType = new MediaTypeWithQualityHeaderValue("application/json");
                 }
-                else
+                else if (data != null)
                     url = await ProxyAdvancedExtensionHelper.CreateUrlRequest(url, data);
             }
 
