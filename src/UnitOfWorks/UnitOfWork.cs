@@ -28,17 +28,20 @@ public class UnitOfWork<TContext> : IUnitOfWork<TContext> where TContext : DbCon
     public async Task CreateTransaction()
     {
         _transaction = await _context.Database.BeginTransactionAsync();
+        _isDisposed = false;
     }
 
     public async Task CreateTransaction(System.Data.IsolationLevel isolationLevel)
     {
         _transaction = await _context.Database.BeginTransactionAsync(isolationLevel);
+        _isDisposed = false;
     }
 
     public async Task CreateTransaction(TContext context)
     {
         _context = context;
         _transaction = await _context.Database.BeginTransactionAsync();
+        _isDisposed = false;
     }
 
     public async Task DisposeTransaction()

@@ -68,9 +68,15 @@ namespace ZALTEREL.Internal.Common.Helpers.ExcelHelpers
                 // The format is taken from the upload's extension, not its contents, so a file
                 // whose extension does not match its format fails to parse.
                 var excelType = GetExcelType(filePath);
-                IWorkbook workbook = ReadFileStream(stream, excelType);
-                File.Delete(filePath);
-                return workbook;
+                try
+                {
+                    IWorkbook workbook = ReadFileStream(stream, excelType);
+                    return workbook;
+                }
+                finally
+                {
+                    File.Delete(filePath);
+                }
             }
         }
 

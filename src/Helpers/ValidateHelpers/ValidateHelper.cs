@@ -114,7 +114,7 @@ namespace ZALTEREL.Internal.Common.Helpers.ValidateHelpers
             // A prefix of +84, 0084 or 0, then one of 2, 3, 5, 7, 8 or 9, then eight or nine more
             // digits followed by the end or a non-digit. For example, "0912345678" matches as 0,
             // then 9, then eight digits.
-            var regex = new Regex(@"(?:\+84|0084|0)[235789][0-9]{1,2}[0-9]{7}(?:[^\d]+|$)");
+            var regex = new Regex(@"^(?:\+84|0084|0)[235789][0-9]{1,2}[0-9]{7}(?:[^\d]+|$)");
             return regex.IsMatch(phone);
         }
 
