@@ -39,11 +39,11 @@ public class SwaggerParameterFilter
             {
                 foreach (var example in parameterExampleAttribute.Examples)
                 {
-                    var mobileExample = new OpenApiExample() { Value = new OpenApiString(example.Value) };
+                    var openApiExample = new OpenApiExample() { Value = new OpenApiString(example.Value) };
                     // Examples is a dictionary, so this Add throws when two examples share a Name,
                     // even if they come from different attributes on the property, and the
                     // document fails to generate.
-                    parameter.Examples.Add(example.Name, mobileExample);
+                    parameter.Examples.Add(example.Name, openApiExample);
                 }
             }
         }

@@ -76,8 +76,8 @@ namespace ZALTEREL.Internal.Common.Helpers.MappingHelpers
                 // its current value.
                 if (value == null)
                 {
-                    var _nullabilityContext = new NullabilityInfoContext();
-                    var nullabilityInfo = _nullabilityContext.Create(destinationInfo);
+                    var nullabilityContext = new NullabilityInfoContext();
+                    var nullabilityInfo = nullabilityContext.Create(destinationInfo);
                     if (nullabilityInfo.WriteState != NullabilityState.Nullable)
                     {
                         continue;
@@ -117,8 +117,8 @@ namespace ZALTEREL.Internal.Common.Helpers.MappingHelpers
                         continue;
                     }
 
-                    Type[] ListGenericTypeArgs = { collectionItemType };
-                    var constructedListType = listType.MakeGenericType(ListGenericTypeArgs);
+                    Type[] listGenericTypeArgs = { collectionItemType };
+                    var constructedListType = listType.MakeGenericType(listGenericTypeArgs);
                     var list = (System.Collections.IList)Activator.CreateInstance(constructedListType)!;
 
                     System.Collections.IEnumerator? listEnumerable = null;

@@ -76,8 +76,8 @@ namespace ZALTEREL.Internal.Common.Helpers.ValidateHelpers
 
         public static bool IsValidEmail(this string email)
         {
-            var email1 = email.Trim();
-            if (email1.EndsWith('.')) // must not end with '.' 
+            var trimmedEmail = email.Trim();
+            if (trimmedEmail.EndsWith('.')) // must not end with '.' 
             {
                 return false;
             }
@@ -88,7 +88,7 @@ namespace ZALTEREL.Internal.Common.Helpers.ValidateHelpers
                 // angle brackets. Comparing its Address with the trimmed input rejects those
                 // forms, and any parse failure returns false.
                 var addr = new MailAddress(email);
-                return addr.Address == email1;
+                return addr.Address == trimmedEmail;
             }
             catch
             {

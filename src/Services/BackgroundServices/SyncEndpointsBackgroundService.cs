@@ -33,8 +33,8 @@ public class SyncEndpointsBackgroundService : BackgroundService
                 await WaitForApplicationStarted();
                 var url = _configuration["IdentityApplicationUrl"]! + _configuration["IdentityPathEndpointSyncAuto"]!;
                 
-                var applcationUrls = Environment.GetEnvironmentVariable("ASPNETCORE_URLS")?.Split(";");
-                var payload = new MicroserviceInfoDto { Name = _configuration["ApplicationName"], Domain = applcationUrls?.Length > 0 ? applcationUrls![0] : null };
+                var applicationUrls = Environment.GetEnvironmentVariable("ASPNETCORE_URLS")?.Split(";");
+                var payload = new MicroserviceInfoDto { Name = _configuration["ApplicationName"], Domain = applicationUrls?.Length > 0 ? applicationUrls![0] : null };
                 var requestMessage = await HttpMethod.Post.CreateHttpRequestMessage(url, payload, "application/json");
 
                 await requestMessage.SendAsync(new SystemValueDto(), _configuration["SystemEncryptKey"]!, _configuration["SystemEncryptIV"]!, int.Parse(_configuration["SystemTokenLifeTime"]!), default!);

@@ -14,11 +14,11 @@ public class MicroserviceService : IMicroserviceService
     private readonly ISessionService _sessionService;
     private readonly ICacheEndpointService _cacheEndpointService;
 
-    public MicroserviceService(IConfiguration configuration, ISessionService sessionService, ICacheEndpointService cacheEndpointHelper)
+    public MicroserviceService(IConfiguration configuration, ISessionService sessionService, ICacheEndpointService cacheEndpointService)
     {
         _configuration = configuration;
         _sessionService = sessionService;
-        _cacheEndpointService = cacheEndpointHelper;
+        _cacheEndpointService = cacheEndpointService;
    }
 
     // USING ROUTE //
@@ -47,11 +47,11 @@ public class MicroserviceService : IMicroserviceService
         var requestMessage = await method.CreateHttpRequestMessage(url, data, contentType!);
         requestMessage = await requestMessage.AddBearer(token!);
         
-        var sessionService = new SystemValueDto
+        var systemValueDto = new SystemValueDto
         {
             UserId = await _sessionService.UserId()
         };
-        return await requestMessage.SendAsync<T>(sessionService, 
+        return await requestMessage.SendAsync<T>(systemValueDto, 
                                                        _configuration["SystemEncryptKey"]!, 
                                                        _configuration["SystemEncryptIV"]!, 
                                                        int.Parse(_configuration["SystemTokenLifeTime"]!), 
@@ -79,11 +79,11 @@ public class MicroserviceService : IMicroserviceService
         var requestMessage = await method.CreateHttpRequestMessage(url, data, contentType!);
         requestMessage = await requestMessage.AddBearer(token!);
         
-        var sessionService = new SystemValueDto
+        var systemValueDto = new SystemValueDto
         {
             UserId = await _sessionService.UserId()
         };
-        await requestMessage.SendAsync( sessionService, 
+        await requestMessage.SendAsync( systemValueDto, 
                                         _configuration["SystemEncryptKey"]!, 
                                         _configuration["SystemEncryptIV"]!, 
                                         int.Parse(_configuration["SystemTokenLifeTime"]!), 
