@@ -14,6 +14,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Serilog;
 using System;
+using System.Net;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using ZALTEREL.Internal.Common.Consts;
@@ -48,7 +49,7 @@ public class ErrorLogMiddleware
                 errorLog.Type = exCatched.GetType().ToString();
                 errorLog.Message = exCatched.Message;
                 errorLog.StackTrace = exCatched.StackTrace;
-                errorLog.StatusCode = 500;
+                errorLog.StatusCode = (int)HttpStatusCode.InternalServerError;
                 errorLog.Code = DateTime.Now.ToString(configuration["ErrorCodeTemplate"]);
 
                 logger.LogError(exCatched, errorLog.Code);

@@ -79,11 +79,11 @@ public class ResponseDataFormatMiddleware
                         data = bodyText;
                     }
 
-                    response = CreateDataResponse(200, "COMMON_SUCCESS", data);
+                    response = CreateDataResponse((int)HttpStatusCode.OK, "COMMON_SUCCESS", data);
                 }
                 else
                 {
-                    response = CreateResponse(200, "COMMON_SUCCESS");
+                    response = CreateResponse((int)HttpStatusCode.OK, "COMMON_SUCCESS");
                 }
             }
             else if (context.Response.StatusCode == (int)HttpStatusCode.NoContent)
@@ -91,7 +91,7 @@ public class ResponseDataFormatMiddleware
                 // Changed to 200 because a 204 response cannot carry the envelope body.
                 context.Response.StatusCode = (int)HttpStatusCode.OK;
 
-                response = CreateDataResponse(200, "COMMON_NO_CONTENT", null);
+                response = CreateDataResponse((int)HttpStatusCode.OK, "COMMON_NO_CONTENT", null);
             }
             else
             {
