@@ -122,7 +122,7 @@ namespace ZALTEREL.Internal.Common.Helpers.MappingHelpers
                     var list = (System.Collections.IList)Activator.CreateInstance(constructedListType)!;
 
                     System.Collections.IEnumerator? listEnumerable = null;
-                    if ((System.Collections.IEnumerable?)sourceInfo.GetValue(source, null) != null)
+                    if (sourceInfo.GetValue(source, null) != null)
                         listEnumerable = ((System.Collections.IEnumerable?)sourceInfo.GetValue(source, null))?.GetEnumerator();
 
 
@@ -144,7 +144,6 @@ namespace ZALTEREL.Internal.Common.Helpers.MappingHelpers
                         }
                     }
                     destinationInfo.SetValue(destination, list);
-                    listEnumerable = null!;
                 }
                 else if (destinationInfo.PropertyType == sourceInfo.PropertyType)
                     destinationInfo.SetValue(destination, value);

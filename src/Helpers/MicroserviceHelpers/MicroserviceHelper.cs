@@ -88,8 +88,6 @@ namespace ZALTEREL.Internal.Common.Helpers.MicroserviceHelpers
                     throw new AppException(response.StatusCode, messageCode: dataResponse?.MessageCode, data: dataResponse?.Data);
                 }
             }
-
-            await Task.CompletedTask;
         }
     }
 }

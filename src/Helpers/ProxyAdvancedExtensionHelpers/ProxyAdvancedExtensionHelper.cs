@@ -81,7 +81,6 @@ namespace ZALTEREL.Internal.Common.Helpers.ProxyAdvancedExtensionHelpers
                         query.Append(query.IsNullOrEmpty() ? "?" : "&");
                         query.AppendFormat("{0}={1}", propertyInfo.Name, Uri.EscapeDataString(enumerator.Current.ToString()));
                     }
-                    enumerator = null;
                 }
                 else if (!propertyInfo.PropertyType.IsCustomObjectType())
                 {

@@ -68,10 +68,10 @@ namespace ZALTEREL.Internal.Common.Helpers.TokenHelpers
             // becomes ["admin", "editor"].
             var tokenValueDto = new TokenValueDto()
             {
-                TokenType = jwtToken.Claims.FirstOrDefault(x => x.Type == BaseConst.TokenClaim.Type.ToString())?.Value.ToString(),
-                Username = jwtToken.Claims.FirstOrDefault(x => x.Type == BaseConst.TokenClaim.Username.ToString())?.Value.ToString(),
-                BuildingId = jwtToken.Claims.FirstOrDefault(x => x.Type == BaseConst.TokenClaim.BuildingId.ToString())?.Value.ToString(),
-                Roles = jwtToken.Claims.FirstOrDefault(x => x.Type == BaseConst.TokenClaim.Role.ToString())?.Value.ToString().Split(" ").ToList(),
+                TokenType = jwtToken.Claims.FirstOrDefault(x => x.Type == BaseConst.TokenClaim.Type.ToString())?.Value,
+                Username = jwtToken.Claims.FirstOrDefault(x => x.Type == BaseConst.TokenClaim.Username.ToString())?.Value,
+                BuildingId = jwtToken.Claims.FirstOrDefault(x => x.Type == BaseConst.TokenClaim.BuildingId.ToString())?.Value,
+                Roles = jwtToken.Claims.FirstOrDefault(x => x.Type == BaseConst.TokenClaim.Role.ToString())?.Value.Split(" ").ToList(),
             };
 
             return tokenValueDto;

@@ -26,7 +26,7 @@ public static class LoggingHelper
         var logging = new LoggerConfiguration()
         .ReadFrom.Configuration(builder.Configuration)
         .Enrich.FromLogContext();
-        if (builder.Environment.IsDevelopment()) logging.WriteTo.Console(outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}"); ;
+        if (builder.Environment.IsDevelopment()) logging.WriteTo.Console(outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}");
         var logger = logging.CreateLogger();
         builder.Logging.ClearProviders();
         builder.Logging.AddSerilog(logger);
