@@ -48,6 +48,10 @@ public class PipelineTests
             new(BaseConst.TokenClaim.Role.ToString(), "admin editor")
         });
 
+    private Task<string> SystemToken(DateTime expiry, string pathAndQuery, string? userId = null) =>
+        TokenHelper.CreateSystemToken(_factory.Configuration["SystemEncryptKey"]!, _factory.Configuration["SystemEncryptIV"]!,
+            new SystemValueDto { UserId = userId, ExpireDate = expiry, Method = "GET", PathAndQuery = pathAndQuery });
+
     [Fact]
     public async Task TheEnvelopeWrapsEachOutcome()
     {
@@ -125,10 +129,8 @@ public class PipelineTests
         Assert.Equal(("access", "GET", "/test/session"),
             ((string)body["data"]!["tokenType"]!, (string)body["data"]!["method"]!, (string)body["data"]!["pathAndQuery"]!));
 
-        var key = _factory.Configuration["SystemEncryptKey"]!;
-        var iv = _factory.Configuration["SystemEncryptIV"]!;
-        var expired = await TokenHelper.CreateSystemToken(key, iv, new SystemValueDto { ExpireDate = DateTime.Now.AddMinutes(-1), Method = "GET", PathAndQuery = "/test/session" });
-        var otherPath = await TokenHelper.CreateSystemToken(key, iv, new SystemValueDto { ExpireDate = DateTime.Now.AddMinutes(5), Method = "GET", PathAndQuery = "/api/products" });
+        var expired = await SystemToken(DateTime.Now.AddMinutes(-1), "/test/session");
+        var otherPath = await SystemToken(DateTime.Now.AddMinutes(5), "/api/products");
         foreach (var systemToken in new[] { "", "not-a-token", expired, otherPath })
         {
             var (refused, error) = await _factory.Send(HttpMethod.Get, "/test/session", systemToken: systemToken);
@@ -158,8 +160,7 @@ public class PipelineTests
             foreach (var header in headers) context.Request.Headers[header.Name] = header.Value;
             return context;
         }
-        var otherPath = await TokenHelper.CreateSystemToken(_factory.Configuration["SystemEncryptKey"]!, _factory.Configuration["SystemEncryptIV"]!,
-            new SystemValueDto { UserId = "user-7", ExpireDate = DateTime.Now.AddMinutes(5), Method = "GET", PathAndQuery = "/api/products" });
+        var otherPath = await SystemToken(DateTime.Now.AddMinutes(5), "/api/products", "user-7");
 
         var first = new SessionService(new HttpContextAccessor { HttpContext = Request(("Authorization", "Bearer " + await Jwt(DateTime.Now.AddSeconds(-1))), ("SystemToken", otherPath)) }, _factory.Configuration);
         Assert.Equal("alice", await first.Username());
